@@ -1,0 +1,192 @@
+using System;
+using System.Threading.Tasks;
+using Windows.Networking;
+using Windows.Networking.Sockets;
+using Windows.Storage.Streams;
+
+namespace JsonRpcRT.BasicCommunication
+{
+    public class BasicSocketOperationsController
+    {
+        private readonly uint _bufferSize;
+        private readonly DataReader _reader;
+        private readonly StreamSocket _socket;
+        private readonly DataWriter _writer;
+
+        private readonly AsyncLock _connectLock = new AsyncLock();
+        private readonly AsyncLock _sendLock = new AsyncLock();
+
+        public BasicSocketOperationsController(string hostName, string hostPort, uint bufferSize)
+        {
+            _socket = new StreamSocket();
+
+            HostName = new HostName(hostName);
+            HostPort = hostPort;
+
+            _bufferSize = bufferSize;
+            
+            _reader = new DataReader(_socket.InputStream) { InputStreamOptions = InputStreamOptions.Partial };
+            _writer = new DataWriter(_socket.OutputStream);
+        }
+
+        #region EVENTS
+
+        public event ConnectedEventHandler Connected;
+        public event DisconnectedEventHandler Disconnected;
+        public event RecievedDataEventHandler DataRecieved;
+        public event SentDataEventHandler DataSent;
+        public event LogEventHandler Log;
+
+        private void OnConnected()
+        {
+            Connected?.Invoke();
+        }
+
+        private void OnDisconnected()
+        {
+            Disconnected?.Invoke();
+        }
+
+        private void OnDataRecieved(string data)
+        {
+            DataRecieved?.Invoke(data);
+        }
+
+        private void OnDataSent(string data)
+        {
+            DataSent?.Invoke(data);
+        }
+
+        private void OnLog(string text)
+        {
+            Log?.Invoke(text);
+        }
+
+        #endregion
+
+        #region PROPERTIES
+
+        public HostName HostName { get; set; }
+        public string HostPort { get; set; }
+
+        public bool IsConnected { get; set; }
+
+        #endregion
+
+        #region PUBLIC METHODS
+
+        public async Task<bool> Init()
+        {
+            //wait forconnection
+            if (await Connect())
+            {
+                RecieveLoop();    //if connection succeeds then start continous recieve loop
+                return true;
+            }
+            else
+            {
+                return false;
+            }
+        }
+
+        private async Task<bool> Connect()
+        {
+            //make rentrant
+            using (await _connectLock.LockAsync())
+            {
+                try
+                {
+                    if (IsConnected) return true;
+
+                    await _socket.ConnectAsync(HostName, HostPort);
+                    
+                    OnLog("Connected!");
+                    OnConnected();
+                    IsConnected = true;
+                    
+                    return true;
+                }
+                catch (Exception ex)
+                {
+                    OnLog($"Connect failed with error: {ex.Message}");
+                    return false;
+                }
+            }
+        }
+
+        private void Disconnect()
+        {
+            OnLog("Disconnected!");
+            OnDisconnected();
+            IsConnected = false;
+        }
+
+        #endregion
+
+        #region RECIEVE
+
+        private async void RecieveLoop()
+        {
+            while (true)
+            {
+                try
+                {
+                    var size = await _reader.LoadAsync(_bufferSize);
+                    if (size == 0)
+                    {
+                        Disconnect();
+                        break;
+                    }
+
+                    string message = _reader.ReadString(size);
+                    OnLog($"Recieved: {message}");
+                    OnDataRecieved(message);
+                }
+                catch (Exception ex)
+                {
+                    OnLog("Recieve failed with error: " + ex.Message);
+                    Disconnect();
+                    break;
+                }
+            }
+        }
+
+        #endregion
+
+        #region SEND
+
+        public async Task<bool> Send(string text)
+        {
+            //make rentrant
+            using (await _sendLock.LockAsync())
+            {
+                try
+                {
+                    if (!IsConnected)
+                    {
+                        if (!await Init())
+                        {
+                            return false;
+                        }
+                    }
+
+                    var message = text;
+                    _writer.WriteString(message);
+                    await _writer.StoreAsync();
+
+                    OnLog($"Data was sent {text}");
+                    OnDataSent(text);
+                    return true;
+                }
+                catch (Exception ex)
+                {
+                    OnLog($"Send failed with error: {ex.Message}");
+                    Disconnect();
+                    return false;
+                }
+            }
+        }
+
+        #endregion
+    }
+}
