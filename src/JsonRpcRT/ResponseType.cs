@@ -1,0 +1,8 @@
+namespace JsonRpcRT
+{
+    public enum ResponseType
+    {
+        NormalResponse,
+        ErrorResponse
+    }
+}

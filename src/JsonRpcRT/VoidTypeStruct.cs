@@ -1,0 +1,9 @@
+namespace JsonRpcRT
+{
+    /// <summary>
+    /// Result type of the TaskCompletionSource that waits for a response.
+    /// </summary>
+    public struct VoidTypeStruct
+    {
+    }
+}
