@@ -39,11 +39,17 @@ namespace Windows.Networking.Sockets
         {
             return this._client.ConnectAsync(remoteHostName.Name, int.Parse(remoteServiceName));
         }
+
+        public void Dispose()
+        {
+            this._client.Dispose();
+        }
     }
 }
 
 namespace Windows.Storage.Streams
 {
+    using System;
     using System.Net.Sockets;
     using System.Text;
     using System.Threading.Tasks;
@@ -56,7 +62,6 @@ namespace Windows.Storage.Streams
     public class DataReader
     {
         private readonly TcpClient _input;
-        private readonly Decoder _decoder = Encoding.UTF8.GetDecoder();
         private byte[] _loaded = new byte[0];
 
         public DataReader(TcpClient input)
@@ -75,14 +80,9 @@ namespace Windows.Storage.Streams
             return (uint)await this._input.GetStream().ReadAsync(this._loaded, 0, (int)count);
         }
 
-        /// <summary>
-        /// The loaded bytes as UTF-8 text; a character cut between two loads comes with the second.
-        /// </summary>
-        public string ReadString(uint count)
+        public void ReadBytes(byte[] value)
         {
-            char[] chars = new char[this._decoder.GetCharCount(this._loaded, 0, (int)count)];
-            this._decoder.GetChars(this._loaded, 0, (int)count, chars, 0);
-            return new string(chars);
+            Array.Copy(this._loaded, value, value.Length);
         }
     }
 

@@ -184,6 +184,15 @@ namespace JsonRpcRT.Tests
             Assert.Equal("hi", (string)notification["params"]["text"]);
             Assert.False(notification.ContainsKey("id"));
             Assert.Contains(this._logs, line => line.StartsWith("Data was sent"));
+
+            // after the peer closes, the next send connects again
+            this._peer.Dispose();
+            for (int i = 0; i < 500 && controller.IsConnected; i++)
+                await Task.Delay(10);
+            Assert.True(await controller.SendNotificationAsync("message", new Dictionary<string, dynamic>()));
+            this._peer = await this._listener.AcceptTcpClientAsync().WaitAsync(Wait);
+            this._peerReader = new JsonTextReader(new StreamReader(this._peer.GetStream())) { SupportMultipleContent = true };
+            Assert.Equal("message", (string)(await this.ReadAsync())["method"]);
         }
 
         [Fact]
@@ -214,8 +223,13 @@ namespace JsonRpcRT.Tests
             TaskCompletionSource<object> received = new TaskCompletionSource<object>();
             controller.RegisterRemoteNotificationExecutor("message", methodParams => received.SetResult(methodParams));
 
-            await this.WriteAsync("{\"jsonrpc\":\"2.0\",\"method\":\"message\",\"params\":{\"text\":\"hi\"}}");
-            Assert.Equal("hi", (string)((JToken)await received.Task.WaitAsync(Wait))["text"]);
+            // multi-byte text, cut inside a character
+            byte[] bytes = Encoding.UTF8.GetBytes("{\"jsonrpc\":\"2.0\",\"method\":\"message\",\"params\":{\"text\":\"hé\"}}");
+            int cut = Array.IndexOf(bytes, (byte)0xC3) + 1;
+            await this._peer.GetStream().WriteAsync(bytes, 0, cut);
+            await Task.Delay(100);
+            await this._peer.GetStream().WriteAsync(bytes, cut, bytes.Length - cut);
+            Assert.Equal("hé", (string)((JToken)await received.Task.WaitAsync(Wait))["text"]);
         }
 
         [Fact]

@@ -1,4 +1,5 @@
 using System;
+using System.Text;
 using System.Threading.Tasks;
 using Windows.Networking;
 using Windows.Networking.Sockets;
@@ -9,9 +10,10 @@ namespace JsonRpcRT.BasicCommunication
     public class BasicSocketOperationsController
     {
         private readonly uint _bufferSize;
-        private readonly DataReader _reader;
-        private readonly StreamSocket _socket;
-        private readonly DataWriter _writer;
+        private readonly Decoder _decoder = Encoding.UTF8.GetDecoder();
+        private DataReader _reader;
+        private StreamSocket _socket;
+        private DataWriter _writer;
 
         private readonly AsyncLock _connectLock = new AsyncLock();
         private readonly AsyncLock _sendLock = new AsyncLock();
@@ -98,6 +100,11 @@ namespace JsonRpcRT.BasicCommunication
                 {
                     if (IsConnected) return true;
 
+                    //a socket connects once, so every attempt gets a new one
+                    _socket.Dispose();
+                    _socket = new StreamSocket();
+                    _reader = new DataReader(_socket.InputStream) { InputStreamOptions = InputStreamOptions.Partial };
+                    _writer = new DataWriter(_socket.OutputStream);
                     await _socket.ConnectAsync(HostName, HostPort);
                     
                     OnLog("Connected!");
@@ -138,7 +145,12 @@ namespace JsonRpcRT.BasicCommunication
                         break;
                     }
 
-                    string message = _reader.ReadString(size);
+                    //size counts bytes, and a character cut between two loads comes with the second
+                    var bytes = new byte[size];
+                    _reader.ReadBytes(bytes);
+                    var chars = new char[_decoder.GetCharCount(bytes, 0, bytes.Length)];
+                    _decoder.GetChars(bytes, 0, bytes.Length, chars, 0);
+                    string message = new string(chars);
                     OnLog($"Recieved: {message}");
                     OnDataRecieved(message);
                 }
