@@ -190,9 +190,9 @@ namespace JsonRpcRT
         {
             using (await this._recieveLock.LockAsync())
             {
-                var message = this.GetMessagesFromBuffer(data);
+                var messages = this.GetMessagesFromBuffer(data);
 
-                foreach (var singleMessage in message)
+                foreach (var singleMessage in messages)
                 {
                     this.ProcessMessage(singleMessage);
                 }
@@ -276,7 +276,7 @@ namespace JsonRpcRT
                                                    ? recievedValue["params"]
                                                    : null;
 
-                        var task = Task.Run(() => this.ExecuteRemoteNotification(methodName, methodParams));
+                        Task.Run(() => this.ExecuteRemoteNotification(methodName, methodParams));
                     }
                     else
                     {
