@@ -182,8 +182,7 @@ namespace JsonRpcRT.BasicCommunication
                         }
                     }
 
-                    var message = text;
-                    _writer.WriteString(message);
+                    _writer.WriteString(text);
                     await _writer.StoreAsync();
 
                     OnLog($"Data was sent {text}");
