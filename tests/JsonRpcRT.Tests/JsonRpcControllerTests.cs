@@ -55,9 +55,14 @@ namespace JsonRpcRT.Tests
         {
             JsonRpcController controller = this.NewController(((IPEndPoint)this._listener.LocalEndpoint).Port, showSocketLevelLogs);
             Assert.True(await controller.InitAsync());
+            await this.AcceptPeerAsync();
+            return controller;
+        }
+
+        private async Task AcceptPeerAsync()
+        {
             this._peer = await this._listener.AcceptTcpClientAsync().WaitAsync(Wait);
             this._peerReader = new JsonTextReader(new StreamReader(this._peer.GetStream())) { SupportMultipleContent = true };
-            return controller;
         }
 
         private async Task<JToken> ReadAsync()
@@ -190,8 +195,7 @@ namespace JsonRpcRT.Tests
             for (int i = 0; i < 500 && controller.IsConnected; i++)
                 await Task.Delay(10);
             Assert.True(await controller.SendNotificationAsync("message", new Dictionary<string, dynamic>()));
-            this._peer = await this._listener.AcceptTcpClientAsync().WaitAsync(Wait);
-            this._peerReader = new JsonTextReader(new StreamReader(this._peer.GetStream())) { SupportMultipleContent = true };
+            await this.AcceptPeerAsync();
             Assert.Equal("message", (string)(await this.ReadAsync())["method"]);
         }
 
